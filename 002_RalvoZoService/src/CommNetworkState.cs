@@ -1,0 +1,17 @@
+using System;
+using System.Net.Sockets;
+
+namespace RalvoZo.Service {
+    
+    /// <summary>
+    /// Network state is an object storing actual TCP Client and port id number
+    /// 
+    /// We need to create own object in order to store port info when process async callbacks
+    /// </summary>
+    class CommNetworkState {
+        /// <summary>  Port is a number used for communication on multi-port devices </summary>
+        public UInt32 Port;
+        /// <summary>  TcpClient client  </summary>
+        public TcpClient Client;
+    }
+}
