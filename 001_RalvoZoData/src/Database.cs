@@ -13,7 +13,11 @@ namespace RalvoZo.Data
 
             MSQL_COMPACT,
 
-            SQLITE
+            SQLITE,
+
+            SQLite = SQLITE,
+
+            sqlite = SQLITE
         }
 
         private Type dbType;

@@ -119,9 +119,11 @@ namespace RalvoZo.Service
         public void Stop()
         {
             // Stopping the listener ends the IsListening loop. A background thread is not joined,
-            // because it dies with the process anyway.
+            // because it dies with the process anyway; the flag is read first, while the thread
+            // still runs.
+            bool background = _thread.IsBackground;
             _httpListener.Stop();
-            if (!_thread.IsBackground)
+            if (!background)
             {
                 _thread.Join();
             }

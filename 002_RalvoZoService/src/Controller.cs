@@ -157,7 +157,9 @@ namespace RalvoZo.Service
         {
           foreach (PortSettings _port in _settings)
           {
-            _worker = new ModbusWorker(_port, this._storage, this._appSettings.database, this._ticker, this._retryTicker);
+            _worker = _port.Type == PortType.serialAmrnet
+              ? (BaseWorker)new AmrnetWorker(_port, this._storage, this._appSettings.database, this._ticker, this._retryTicker)
+              : new ModbusWorker(_port, this._storage, this._appSettings.database, this._ticker, this._retryTicker);
 
             if (_worker != null)
             {
@@ -316,7 +318,9 @@ namespace RalvoZo.Service
       // thread is started.
       if (!this._workers.ContainsKey(p.Id))
       {
-        var _worker = new ModbusWorker(p, this._storage, this._appSettings.database, this._ticker, this._retryTicker);
+        var _worker = p.Type == PortType.serialAmrnet
+          ? (PortWorker)new AmrnetWorker(p, this._storage, this._appSettings.database, this._ticker, this._retryTicker)
+          : new ModbusWorker(p, this._storage, this._appSettings.database, this._ticker, this._retryTicker);
 
         if (_worker != null)
         {

@@ -39,6 +39,7 @@ namespace RalvoZo.Service
             try
             {
                 _logger = new Logger();
+                _logger.OnLogMessage += MainForm_OnLogMessage;
                 _logDelegate = new UpdateLogDelegate(LoggerBox_OnMessage);
                 _ctl = new Controller(logPath);
                 _ctl.SetLogger(_logger);
@@ -135,6 +136,15 @@ namespace RalvoZo.Service
 
         private void WorkersList_MouseClick(object sender, MouseEventArgs e)
         {
+            // A right click on a worker's row keeps its stats for the menu actions below.
+            ListViewItem item = WorkersList.GetItemAt(e.X, e.Y);
+            if (e.Button == System.Windows.Forms.MouseButtons.Right && item != null)
+            {
+                _actionWorker = (WorkerStats)item.Tag;
+                WorkerPauseMenuItem.Enabled = _actionWorker.State == WorkerState.Running || _actionWorker.State == WorkerState.Standby;
+                WorkerResumeMenuItem.Enabled = _actionWorker.State == WorkerState.Paused;
+                WorkersListContextMenu.Show(WorkersList, e.Location);
+            }
         }
 
         private void WorkerPauseMenuItem_Click(object sender, EventArgs e)

@@ -212,8 +212,8 @@ namespace RalvoZo.Workers
                     pulseKW = Convert.ToUInt32(row["PulseKW"].ToString());
                     // A child with no stored Energy starts from its offset energy, and a child
                     // with no stored Cost starts from zero.
-                    offsetEnergyi = row["Energy"].Equals(null) ? offsetEnergy : Convert.ToDouble(row["Energy"].ToString());
-                    offsetCost = row["Cost"].Equals(null) ? 0 : Convert.ToDouble(row["Cost"].ToString());
+                    offsetEnergyi = row["Energy"].Equals(DBNull.Value) ? offsetEnergy : Convert.ToDouble(row["Energy"].ToString());
+                    offsetCost = row["Cost"].Equals(DBNull.Value) ? 0 : Convert.ToDouble(row["Cost"].ToString());
                     // A child with no stored Date takes the reading's own date as the start of its
                     // costing period.
                     dateBegin = !string.IsNullOrEmpty(row["Date"].ToString()) ? Convert.ToDateTime(row["Date"].ToString()) : dataTask.Date;

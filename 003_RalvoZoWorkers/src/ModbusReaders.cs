@@ -78,8 +78,8 @@ namespace RalvoZo.Workers
                     _tcpClient = new TcpClient(p.Host, Convert.ToInt32(p.PortName));
                     _tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                     // Linger off and DontLinger on make Close return at once, without waiting for
-                    // unsent data.
-                    _tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, false);
+                    // unsent data; Mono takes Linger only as a LingerOption.
+                    _tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, new LingerOption(false, 0));
                     _tcpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
                     _master = ModbusIpMaster.CreateIp(_tcpClient);
                     _master.Transport.ReadTimeout = 1000;

@@ -1,0 +1,7 @@
+namespace RalvoZo.Data {
+    public enum HistoryLoggerStatus {
+        started,
+        stopped,
+        paused
+    }
+}

@@ -1,0 +1,9 @@
+namespace RalvoZo.Data {
+    public enum LogLevel {
+        Critical,
+        Error,
+        Warning,
+        Info,
+        Debug
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace RalvoZo.Data.Payload {
+    [Serializable]
+    public struct TriphasicParams {
+        public double Voltage;
+        public double Current;
+        public double ActivePower;
+        public double ApparentPower;
+        public double ReactivePower;
+        public double PowerFactor;
+        public double Frequency;
+        public double[] ConcatVoltage;
+        public TriphasicPhaseParams[] Phases;
+        public double ActiveEnergy;
+        public double ReactiveEnergy;
+    }
+}

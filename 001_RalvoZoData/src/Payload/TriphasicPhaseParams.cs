@@ -1,0 +1,14 @@
+using System;
+
+namespace RalvoZo.Data.Payload {
+    [Serializable]
+    public struct TriphasicPhaseParams {
+        public double Voltage;
+        public double Current;
+        public double ActivePower;
+        public double ApparentPower;
+        public double ReactivePower;
+        public double PowerFactor;
+        public double PhaseShift;
+    }
+}
