@@ -15,7 +15,7 @@ case "$1" in
   build) build ;;
   test)
     build
-    mono "$XUNIT" tests/bin/Debug/net48/RalvoZo.Tests.dll -noshadow "${@:2}" ;;
+    LD_PRELOAD=$PWD/stubs/ptyioctl/libptyioctl.so mono "$XUNIT" tests/bin/Debug/net48/RalvoZo.Tests.dll -noshadow "${@:2}" ;;
   start)
     build
     # A first start makes the data folder from the shipped schema, sample data and settings.

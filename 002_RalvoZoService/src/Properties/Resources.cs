@@ -1,7 +1,6 @@
 namespace RalvoZo.Service.Properties
 {
   using System.Drawing;
-  using System.Globalization;
   using System.Resources;
 
   /// <summary>
@@ -10,8 +9,6 @@ namespace RalvoZo.Service.Properties
   internal class Resources
   {
     private static ResourceManager resourceMan;
-
-    private static CultureInfo resourceCulture;
 
     internal static ResourceManager ResourceManager
     {
@@ -27,12 +24,12 @@ namespace RalvoZo.Service.Properties
 
     internal static Bitmap control_pause
     {
-      get { return (Bitmap)ResourceManager.GetObject("control_pause", resourceCulture); }
+      get { return (Bitmap)ResourceManager.GetObject("control_pause"); }
     }
 
     internal static Bitmap control_play
     {
-      get { return (Bitmap)ResourceManager.GetObject("control_play", resourceCulture); }
+      get { return (Bitmap)ResourceManager.GetObject("control_play"); }
     }
   }
 }
