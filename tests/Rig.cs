@@ -48,6 +48,18 @@ namespace RalvoZo.Tests
             return new Database(Database.Type.SQLite, "Data Source=" + Path.Combine(DataPath, "test.db") + ";Version=3");
         }
 
+        /// <summary>Rows in the History table of a history logger's file.</summary>
+        public static long CountHistory(string file)
+        {
+            var db = new Database(Database.Type.SQLite, "Data Source=" + file + ";Version=3");
+            db.Open();
+            var command = db.getCommand();
+            command.CommandText = "SELECT COUNT(*) FROM History";
+            long count = (long)command.ExecuteScalar();
+            db.Close();
+            return count;
+        }
+
         public void Sql(string sql, params object[] values)
         {
             var db = Open();
@@ -124,11 +136,12 @@ namespace RalvoZo.Tests
             _processes.Add(Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }));
         }
 
+        /// <summary>Ends the processes of a file with SIGTERM, so that socat removes its link.</summary>
         public void Kill(string file)
         {
-            foreach (var process in _processes.Where(p => !p.HasExited && p.StartInfo.FileName == file))
+            foreach (var process in _processes.Where(p => !p.HasExited && (file == null || p.StartInfo.FileName == file)))
             {
-                process.Kill();
+                Process.Start("kill", process.Id.ToString()).WaitForExit();
                 process.WaitForExit();
             }
         }
@@ -183,7 +196,7 @@ namespace RalvoZo.Tests
             }
             finally
             {
-                foreach (var process in _processes.Where(p => !p.HasExited)) { process.Kill(); process.WaitForExit(); }
+                Kill(null);
             }
         }
 
