@@ -24,6 +24,7 @@ case "$1" in
       cp $SERVICE/application.properties "$DATA/"
       cat $SERVICE/schema.sql $SERVICE/sample.sql | sqlite3 "$DATA/ralvozo.db"
     fi
+    trap 'kill $(jobs -p) 2> /dev/null' EXIT
     # The stand-in meter of the sample port: 1234.5 kWh of active energy (registers 62-63).
     mono stubs/Meter/bin/Debug/net48/Meter.exe tcp 5020 62=0 63=12345 &
     if [ -z "$DISPLAY" ]; then
@@ -31,7 +32,6 @@ case "$1" in
       trayer --edge top --align right --widthtype request --height 32 --SetDockType true & sleep 1
     fi
     # The preloaded library lets Mono open socat pseudo-terminals as serial ports.
-    MONO_IOMAP=all LD_PRELOAD=$PWD/stubs/ptyioctl/libptyioctl.so mono $SERVICE/bin/Debug/net48/RalvoZo.Service.exe
-    kill %1 ;;
+    MONO_IOMAP=all LD_PRELOAD=$PWD/stubs/ptyioctl/libptyioctl.so mono $SERVICE/bin/Debug/net48/RalvoZo.Service.exe ;;
   *) echo "usage: $0 build|test|start" >&2; exit 2 ;;
 esac

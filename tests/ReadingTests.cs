@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -39,6 +40,28 @@ namespace RalvoZo.Tests
                 Assert.Equal(234.5 * 0.15, (double)rows[1]["Cost"], 6);
                 Assert.Equal(1 * 0.15, (double)rows[2]["Cost"], 6);
                 Assert.Equal(2u, rig.Controller.Statistics[1].DataCount);
+            }
+        }
+
+        [Fact]
+        public void ScheduledRead_OverRtuAndAsciiSerialLines()
+        {
+            using (var rig = new Rig())
+            {
+                // Each line is a socat pseudo-terminal joined to a stand-in meter.
+                rig.Spawn("socat", "pty,raw,echo=0,link=/dev/ttyUSB61 tcp:127.0.0.1:" + rig.StartMeter("rtu", "63=100"));
+                rig.Spawn("socat", "pty,raw,echo=0,link=/dev/ttyUSB62 tcp:127.0.0.1:" + rig.StartMeter("ascii", "17=200"));
+                Rig.WaitFor(() => File.Exists("/dev/ttyUSB61") && File.Exists("/dev/ttyUSB62"), 10);
+                rig.Sql("INSERT INTO CommPorts (Id, PortName, Description, Type, Baudrate, Bits) VALUES " +
+                        "(1, '/dev/ttyUSB61', 'RTU', 1, 9600, '8;n;One'), (2, '/dev/ttyUSB62', 'ASCII', 2, 9600, '8;e;One')");
+                rig.AddMeter(1, 1, DeviceType.triphasicAnret, "1");
+                rig.AddMeter(2, 2, DeviceType.monophasicAnret, "7");
+
+                rig.Start();
+                Rig.WaitFor(() => rig.Query("SELECT * FROM Datalog").Count == 2, 20);
+
+                Assert.Contains("\"ActiveEnergy\":10.0", (string)rig.Query("SELECT Payload FROM Datalog WHERE DeviceId = 1")[0]["Payload"]);
+                Assert.Contains("\"ActiveEnergy\":20.0", (string)rig.Query("SELECT Payload FROM Datalog WHERE DeviceId = 2")[0]["Payload"]);
             }
         }
 

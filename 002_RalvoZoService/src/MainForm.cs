@@ -75,6 +75,8 @@ namespace RalvoZo.Service
         private void MainForm_Exit(object sender, EventArgs e)
         {
             MainForm_StopService();
+            // Taken out of the tray first: Mono's finalizer would reach for the closed display.
+            trayIcon.Visible = false;
             Application.Exit();
         }
 
