@@ -8,11 +8,10 @@ using System.Threading;
 
 namespace System.Management
 {
+    /// <summary>The query is not read: the watcher raises device arrivals and removals only.</summary>
     public class WqlEventQuery
     {
-        public string QueryString { get; private set; }
-
-        public WqlEventQuery(string queryString) { QueryString = queryString; }
+        public WqlEventQuery(string queryString) { }
     }
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
