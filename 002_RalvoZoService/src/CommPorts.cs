@@ -38,6 +38,15 @@ namespace RalvoZo.Service
         public event PortsEventHandler OnChange;
         private string[] _sysPorts;
         private string _dbConnString;
+
+        // Mono on Linux closes its netlink socket under a pending receive when the last
+        // NetworkAvailabilityChanged handler goes, and its callback then ends the process or
+        // reads another socket; a handler kept for the process's life keeps that socket open.
+        static CommPorts()
+        {
+            NetworkChange.NetworkAvailabilityChanged += delegate { };
+        }
+
         public CommPorts(string database)
         {
             // Snapshot of serial port names used as the baseline for detecting arrivals and
