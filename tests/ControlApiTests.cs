@@ -52,7 +52,9 @@ namespace RalvoZo.Tests
             using (var rig = MeterRig())
             {
                 rig.Sql("INSERT INTO HardDevices (Id, Name, Type, ParentId) VALUES (10, 'A', 1, 1)");
-                rig.WriteSettings("test.db", Rig.FlatTariff.Replace("0.15", "0.5"));
+                // A blank line between keys does not end the file.
+                File.WriteAllText(Path.Combine(rig.DataPath, "application.properties"),
+                    "database: test.db\ncguid: " + Rig.Key + "\n\ntariff: " + Rig.FlatTariff.Replace("0.15", "0.5") + "\n");
 
                 Assert.Contains("Configuration reloaded.", Rig.Post("settings/set_settings").Item2);
                 Assert.Contains("Read request sent.", Read(1, 1));

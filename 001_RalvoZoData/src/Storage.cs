@@ -96,9 +96,8 @@ namespace RalvoZo.Data {
                 StreamReader file  = File.OpenText(FilePath("application.properties"));
 
                 line = file.ReadLine();
-                // Reading stops at the first empty line, so any keys after a blank line are
-                // ignored.
-                while (!String.IsNullOrEmpty(line)) {
+                // Reading runs to the end of the file; a blank line matches no key and is skipped.
+                while (line != null) {
                     m = _cfgRegex.Match(line);
                     if (m.Success && (m.Groups.Count == 3)) {
                         key = m.Groups[1].Value;

@@ -72,9 +72,8 @@ namespace RalvoZo.Data {
         public void Release(){
             lock (_listLock){
                 _continue = false;
-                // Pulse wakes a single waiter; any other blocked receivers stay blocked until
-                // another pulse arrives.
-                Monitor.Pulse(_listLock);
+                // Every blocked receiver is woken, so each one sees the release and returns.
+                Monitor.PulseAll(_listLock);
             }
         }
         
@@ -82,18 +81,18 @@ namespace RalvoZo.Data {
 
     public class QueueSerializer<T>{
         public static void Serialize(string filename, Queue<T> queue){
-            Stream fStream = File.Open(filename, FileMode.Create);
-            BinaryFormatter binFormat = new BinaryFormatter();
-            binFormat.Serialize(fStream, queue);
-            fStream.Close();
+            using (Stream fStream = File.Open(filename, FileMode.Create)){
+                BinaryFormatter binFormat = new BinaryFormatter();
+                binFormat.Serialize(fStream, queue);
+            }
         }
 
         public static Queue<T> Deserialize(string filename){
-            Stream fStream = File.Open(filename, FileMode.Open);
-            BinaryFormatter binFormat = new BinaryFormatter();
-            Queue<T> queue = (Queue<T>)binFormat.Deserialize(fStream);
-            fStream.Close();
-            return queue;
+            using (Stream fStream = File.Open(filename, FileMode.Open)){
+                BinaryFormatter binFormat = new BinaryFormatter();
+                Queue<T> queue = (Queue<T>)binFormat.Deserialize(fStream);
+                return queue;
+            }
         }
     }
 }
