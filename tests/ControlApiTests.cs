@@ -43,6 +43,15 @@ namespace RalvoZo.Tests
                 Assert.Contains("Service started.", Rig.Post("service/service_start").Item2);
                 Assert.Contains("Service restarted.", Rig.Post("service/service_restart").Item2);
                 Assert.True(rig.Controller.Statistics.ContainsKey(0));
+
+                // A start that fails once the database worker is registered leaves nothing behind.
+                Rig.Post("service/service_stop");
+                rig.Sql("ALTER TABLE CommPorts RENAME TO Gone");
+                Rig.Post("service/service_start");
+                Assert.Contains("STOPPED", Rig.Post("service/service_status").Item2);
+                rig.Sql("ALTER TABLE Gone RENAME TO CommPorts");
+                Assert.Contains("Service started.", Rig.Post("service/service_start").Item2);
+                Assert.Contains("RUNNING", Rig.Post("service/service_status").Item2);
             }
         }
 
@@ -162,6 +171,9 @@ namespace RalvoZo.Tests
                 Assert.Equal("{\"success\":false,\"message\":\"Bad request.\",\"code\":400}", Rig.Post("nothing/service_status").Item2);
                 Assert.Contains("\"code\":303", Rig.Post("worker/worker_pause", "{\"id\":99}").Item2);
                 Assert.Contains("communication worker [ID: 99] not found.", Rig.Post("worker/worker_pause", "{\"id\":99}").Item2);
+                Assert.Contains("Bad request.", Rig.Post("worker/worker_pause", "{\"id\":").Item2);
+                Assert.Contains("Bad request.", Rig.Post("worker/worker_pause", "{\"port\":99}").Item2);
+                Assert.Contains("not found.", Rig.Post("worker/worker_pause", "{\"id\":99}", Rig.Key, "application/json; charset=utf-8").Item2);
             }
         }
 
@@ -179,6 +191,20 @@ namespace RalvoZo.Tests
 
                 rig.Kill("socat");
                 Rig.WaitFor(() => rig.Controller.Statistics[2].State == WorkerState.Error, 10);
+            }
+        }
+
+        [Fact]
+        public void PortWatching_ATcpPortThatCannotBeProbedStaysInErrorAndTheNextIsProbed()
+        {
+            using (var rig = new Rig())
+            {
+                rig.Sql("INSERT INTO CommPorts (Id, PortName, Description, Type, Host) VALUES (1, 'x', 'No port number', 3, '127.0.0.1')");
+                rig.AddTcpPort(2, rig.StartMeter("tcp"));
+                rig.Start();
+
+                Rig.WaitFor(() => rig.Controller.Statistics[2].State == WorkerState.Running, 10);
+                Assert.Equal(WorkerState.Error, rig.Controller.Statistics[1].State);
             }
         }
 

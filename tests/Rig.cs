@@ -146,14 +146,15 @@ namespace RalvoZo.Tests
             }
         }
 
-        /// <summary>Posts to the control API; returns the HTTP status and the body.</summary>
-        public static Tuple<int, string> Post(string address, string json = null, string key = Key)
+        /// <summary>Posts to the control API; returns the HTTP status and the body. A request with no answer times out.</summary>
+        public static Tuple<int, string> Post(string address, string json = null, string key = Key, string contentType = "application/json")
         {
             var request = (HttpWebRequest)WebRequest.Create(ControlListener.UriPrefix + address);
             request.Method = "POST";
+            request.Timeout = 10000;
             request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("xeauth:" + key));
             byte[] body = Encoding.UTF8.GetBytes(json ?? "");
-            if (json != null) request.ContentType = "application/json";
+            if (json != null) request.ContentType = contentType;
             request.ContentLength = body.Length;
             using (var stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
             try

@@ -306,25 +306,34 @@ namespace RalvoZo.Service
         private void _CheckNetwork(PortSettings port)
         {
             IPAddress ip = null;
-            if (!IPAddress.TryParse(port.Host, out ip))
-            {
-                // When the host is not a literal address it is resolved by DNS and the first
-                // address is used; resolution errors propagate to the caller, which can be the
-                // timer callback.
-                var iplist = Dns.GetHostEntry(port.Host).AddressList;
-                if (iplist.Length > 0) ip = iplist[0];
-            }
-
             // try connect
             var client = new TcpClient();
             var ns = new CommNetworkState();
             ns.Port = port.Id;
             ns.Client = client;
 
-            // BeginConnect runs on the caller's thread, so the probe result arrives later on a
-            // pool thread; the state object carries the port id, not the settings, so the callback
-            // re-reads the current entry under the lock.
-            client.BeginConnect(ip, Convert.ToInt32(port.PortName), new AsyncCallback(_CheckNetworkCallback), ns);
+            try
+            {
+                if (!IPAddress.TryParse(port.Host, out ip))
+                {
+                    // When the host is not a literal address it is resolved by DNS and the first
+                    // address is used.
+                    var iplist = Dns.GetHostEntry(port.Host).AddressList;
+                    if (iplist.Length > 0) ip = iplist[0];
+                }
+
+                // BeginConnect runs on the caller's thread, so the probe result arrives later on a
+                // pool thread; the state object carries the port id, not the settings, so the
+                // callback re-reads the current entry under the lock.
+                client.BeginConnect(ip, Convert.ToInt32(port.PortName), new AsyncCallback(_CheckNetworkCallback), ns);
+            }
+            catch (Exception)
+            {
+                // A host that does not resolve, a port text that is not a number or no address at
+                // all leaves the port as it was; the caller, which can be the timer callback, goes
+                // on with the next port.
+                client.Close();
+            }
         }
 
         private void _CheckNetworkCallback(IAsyncResult ar)
@@ -348,6 +357,8 @@ namespace RalvoZo.Service
                 // reset to online = false
                 online = false;
             }
+            // The probe's socket is released whatever the result.
+            client.Close();
 
             // The lock is held while the Network event fires, so handlers run with _ports locked;
             // a handler that waits on another thread touching this collection will block.
@@ -393,10 +404,16 @@ namespace RalvoZo.Service
                 using (DataSet ds = new DataSet("CommPorts"))
                 {
                     db.Open();
-                    ds.Reset();
-                    var ad = db.getAdapter("SELECT * FROM CommPorts");
-                    ad.Fill(ds);
-                    db.Close();
+                    try
+                    {
+                        ds.Reset();
+                        var ad = db.getAdapter("SELECT * FROM CommPorts");
+                        ad.Fill(ds);
+                    }
+                    finally
+                    {
+                        db.Close();
+                    }
 
                     var dt = new System.Data.DataTable();
                     dt = ds.Tables[0];
@@ -455,11 +472,10 @@ namespace RalvoZo.Service
                                         try
                                         {
                                             // Enum.Parse also accepts numeric text, so "1" parses
-                                            // to One; an unknown name throws ArgumentException,
-                                            // which this catch does not handle.
+                                            // to One; an unknown name throws ArgumentException.
                                             port.StopBits = (StopBits)Enum.Parse(typeof(StopBits), values[2]);
                                         }
-                                        catch (FormatException)
+                                        catch (ArgumentException)
                                         {
                                             port.StopBits = StopBits.One;
                                         }
@@ -499,10 +515,10 @@ namespace RalvoZo.Service
                                 }
                             }
                         }
-                        catch (FormatException)
+                        catch (Exception e) when (e is FormatException || e is ArgumentException)
                         {
-                            // A row with an unparsable Type or numeric field is dropped from the
-                            // table; the assignment only affects the discarded local.
+                            // A row with an unknown Type or an unparsable numeric field is dropped
+                            // from the table; the assignment only affects the discarded local.
                             port.Type = PortType.ComPort;
                         }
                     }
@@ -559,7 +575,7 @@ namespace RalvoZo.Service
                             {
                                 port.StopBits = (StopBits)Enum.Parse(typeof(StopBits), values[2]);
                             }
-                            catch (FormatException)
+                            catch (ArgumentException)
                             {
                                 port.StopBits = StopBits.One;
                             }

@@ -207,10 +207,17 @@ namespace RalvoZo.Service
                         if (callbackHandler != null)
                         {
                             var args = new Data.ControlListenerEventArgs(DateTime.UtcNow, conReq);
-                            // Handlers run on the listener's callback thread, and an exception
-                            // thrown by a handler escapes this callback without a response being
-                            // sent.
-                            callbackHandler(this, args);
+                            // Handlers run on the listener's callback thread; a handler that throws,
+                            // for example on a parameter that the request lacks, leaves the default
+                            // 400 body.
+                            try
+                            {
+                                callbackHandler(this, args);
+                            }
+                            catch (Exception)
+                            {
+                                args.Response = null;
+                            }
 
                             // response check
                             if (args.Response != null)
@@ -306,7 +313,9 @@ namespace RalvoZo.Service
             context.HttpMethod = request.HttpMethod;
 
             // if no data sent (in body) set up to null
-            if (request.HasEntityBody && request.ContentType == "application/json")
+            // A charset or other parameter after the media type ("application/json; charset=utf-8")
+            // is allowed.
+            if (request.HasEntityBody && request.ContentType != null && request.ContentType.Split(';')[0].Trim() == "application/json")
             {
                 using (Stream body = request.InputStream)
                 using (StreamReader reader = new StreamReader(body, request.ContentEncoding))
@@ -314,8 +323,15 @@ namespace RalvoZo.Service
                     string requestBody = reader.ReadToEnd();
                     if (!string.IsNullOrEmpty(requestBody))
                     {
-                        // Invalid JSON throws here, before any handler runs.
-                        context.Params = LitJson.JsonMapper.ToObject(requestBody);
+                        try
+                        {
+                            context.Params = LitJson.JsonMapper.ToObject(requestBody);
+                        }
+                        catch (LitJson.JsonException)
+                        {
+                            // Invalid JSON reaches no handler and gets the default 400 body.
+                            context.Module = Data.ControlListenerModule.DISABLED;
+                        }
                     }
                 }
             }

@@ -213,9 +213,25 @@ namespace RalvoZo.Service
       }
       catch (Exception)
       {
-        // Any failure leaves IsStarted false, but workers and threads already started are not
-        // stopped here.
+        // Any failure leaves IsStarted false; workers already started are stopped and every
+        // registered one is removed, so a later Start can add the same Ids again.
         this._logger.Critical(LOGTAG, "Error starting the service!");
+
+        foreach (var _registered in this._workers.Values)
+        {
+          if (_registered.WorkThread.IsAlive)
+          {
+            _registered.stopWork();
+
+            this._DetachWorkerEvents(_registered);
+
+            _registered.WorkThread.Join();
+          }
+        }
+
+        this.Statistics.Clear();
+
+        this._workers.Clear();
 
         return false;
       }
@@ -977,19 +993,27 @@ namespace RalvoZo.Service
 
           if (!this.IsStarted)
           {
-            // The result of Start is not checked here, so a failed start still answers 200.
-            this.Start();
+            if (this.Start())
+            {
+              e.Response.code = 200;
 
-            e.Response.code = 200;
+              e.Response.success = true;
 
-            e.Response.success = true;
+              e.Response.message = "Service started.";
+            }
+            else
+            {
+              e.Response.code = 302;
 
-            e.Response.message = "Service started.";
+              e.Response.success = false;
 
+              e.Response.message = "Could not start the service.";
+            }
           }
           else
           {
-            // Codes 300, 301 and 302 tell apart already running, not running and a failed restart.
+            // Codes 300, 301 and 302 tell apart already running, not running and a failed start
+            // or restart.
             e.Response.code = 300;
 
             e.Response.success = false;
