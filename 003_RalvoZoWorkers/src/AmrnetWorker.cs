@@ -65,9 +65,10 @@ namespace RalvoZo.Workers
                         {
                             lock (_resumeLock)
                             {
-                                // Blocks until something pulses the resume lock. If the pulse came
-                                // before this wait, the thread keeps waiting.
-                                Monitor.Wait(_resumeLock);
+                                // Blocks until something pulses the resume lock. The state is read
+                                // again under the lock that Resume holds, so a Resume that came
+                                // before this wait is not missed.
+                                if (Stats.State == WorkerState.wsPaused) Monitor.Wait(_resumeLock);
                             }
                         }
                         // Wait on reconnect, then reconnect
@@ -77,8 +78,8 @@ namespace RalvoZo.Workers
                             {
                                 // After the error lock is pulsed, a stop may have been requested
                                 // in the meantime, so the flag is checked again before
-                                // reconnecting.
-                                Monitor.Wait(_errorLock);
+                                // reconnecting. An error cleared before this wait is not waited for.
+                                if (Stats.State == WorkerState.wsError) Monitor.Wait(_errorLock);
                                 if (!_stopWork)
                                 {
                                     _reader.Connect(_portSettings);

@@ -108,8 +108,8 @@ namespace RalvoZo.Workers
         // Receive fills it.
         SaveDataTask dataTask = new SaveDataTask();
 
-        // Any exception while handling a task is swallowed, so one bad payload does not end the
-        // loop and the worker moves on to the next task.
+        // An exception while handling a task is counted as a save error, so one bad payload does
+        // not end the loop and the worker moves on to the next task.
         try
         {
           if (_queue.Receive(ref dataTask))
@@ -250,8 +250,9 @@ namespace RalvoZo.Workers
                           // Pulse counts become energy relative to the child's starting pulse
                           // count. For example, with OffsetEnergy 100, pulses 1500, OffsetCount
                           // 1000 and PulseKW 500, the result is 100 + (1500 - 1000) / 500 = 101.
-                          // When PulseKW is zero the child keeps its offset energy.
-                          energyi += (double)(pulses - offsetPulse) / (double)pulseKW;
+                          // When PulseKW is zero the child keeps its offset energy. The difference
+                          // is signed, so a count below OffsetCount lowers the energy.
+                          energyi += ((double)pulses - (double)offsetPulse) / (double)pulseKW;
                         }
                         break;
 
@@ -324,6 +325,7 @@ namespace RalvoZo.Workers
         }
         catch (Exception)
         {
+          Stats.ErrorCount++;
         }
       }
 

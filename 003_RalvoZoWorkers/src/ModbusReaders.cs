@@ -358,8 +358,8 @@ namespace RalvoZo.Workers
                     data.ActivePower = (Int16)conts[9] / 100.0;
                     data.ReactivePower = (Int16)conts[13] / 100.0;
                     data.ApparentPower = conts[17] / 100.0;
-                    // Read without the Int16 cast, so a negative power factor comes out above 32.
-                    data.PowerFactor = conts[21] / 1000.0;
+                    // Power factor is signed, as in the triphasic reader: raw 65036 gives -0.5.
+                    data.PowerFactor = (Int16)conts[21] / 1000.0;
                     conts = _master.ReadInputRegisters(address, 95, 1);
                     data.Frequency = conts[0] / 100.0;
                     conts = _master.ReadInputRegisters(address, 8192, 2);

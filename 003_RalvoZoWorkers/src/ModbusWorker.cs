@@ -52,16 +52,17 @@ namespace RalvoZo.Workers
                     if (_queue.Receive(ref task))
                     {
                         // A task taken while paused is held here, not dropped, until Resume pulses
-                        // _resumeLock.
+                        // _resumeLock. The state is read again under the lock that Resume holds, so
+                        // a Resume just before the wait is not missed.
                         if (Stats.State == WorkerState.paused)
                         {
-                            lock (_resumeLock) { Monitor.Wait(_resumeLock); }
+                            lock (_resumeLock) { if (Stats.State == WorkerState.paused) Monitor.Wait(_resumeLock); }
                         }
                         // Same for the error state: the task waits until the error is cleared and
                         // _errorLock is pulsed.
                         if (Stats.State == WorkerState.error)
                         {
-                            lock (_errorLock) { Monitor.Wait(_errorLock); }
+                            lock (_errorLock) { if (Stats.State == WorkerState.error) Monitor.Wait(_errorLock); }
                         }
                         // A stop may arrive while waiting above; the held task is then discarded
                         // without being read.

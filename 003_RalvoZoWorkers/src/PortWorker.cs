@@ -146,7 +146,8 @@ namespace RalvoZo.Workers {
 
             // Pending retries are dropped. Only the main queue is written to disk and survives a
             // restart.
-            _retryQueue.Clear();
+            // Under the list's lock, as a retry scan on a pool thread may still be running.
+            lock (_retryQueue) { _retryQueue.Clear(); }
             _queue.Serialize(_queueFilePath);
 
             Stats.State = WorkerState.Stoped;
