@@ -2,7 +2,7 @@
 # RalvoZo under Mono: ./ralvozo.sh build | test | start
 set -e
 cd "$(dirname "$0")"
-SERVICE=002_RalvoZoService
+SERVICE=RalvoZo.Service
 DATA=/usr/share/RalvoZo/RalvoZo
 XUNIT=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 

@@ -34,7 +34,7 @@ namespace RalvoZo.Tests
         {
             Directory.CreateDirectory(DataPath);
             WriteSettings(database, tariff);
-            Sql(File.ReadAllText(Path.Combine(Root, "002_RalvoZoService", "schema.sql")));
+            Sql(File.ReadAllText(Path.Combine(Root, "RalvoZo.Service", "schema.sql")));
         }
 
         public void WriteSettings(string database, string tariff)
