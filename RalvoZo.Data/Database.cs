@@ -13,11 +13,7 @@ namespace RalvoZo.Data
 
             MSQL_COMPACT,
 
-            SQLITE,
-
-            SQLite = SQLITE,
-
-            sqlite = SQLITE
+            SQLITE
         }
 
         private Type dbType;

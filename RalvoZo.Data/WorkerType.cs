@@ -1,6 +1,6 @@
 namespace RalvoZo.Data {
     public enum WorkerType {
-        PortWorker, MODBUS = PortWorker,
-        Database, DATABASE = Database
+        PortWorker,
+        Database
     }
 }

@@ -400,7 +400,7 @@ namespace RalvoZo.Service
             {
                 _ports.Clear();
 
-                var db = new Data.Database(Data.Database.Type.SQLite, _dbConnString);
+                var db = new Data.Database(Data.Database.Type.SQLITE, _dbConnString);
                 using (DataSet ds = new DataSet("CommPorts"))
                 {
                     db.Open();

@@ -363,7 +363,7 @@ namespace RalvoZo.Service
         }
       }
 
-      // False also covers an Id already in use, which the PORT_UPDATED path relies on after a
+      // False also covers an Id already in use, which the Update path relies on after a
       // stop.
       return false;
     }
@@ -452,7 +452,7 @@ namespace RalvoZo.Service
     {
       // Only Modbus workers raise read events and only the database worker raises save events, so
       // each type is wired to its own set.
-      if (worker.Type == WorkerType.MODBUS)
+      if (worker.Type == WorkerType.PortWorker)
       {
         worker.OnReadRequest += this._workerDataEventHandler;
 
@@ -463,7 +463,7 @@ namespace RalvoZo.Service
         worker.OnReadRetry += this._workerDataEventHandler;
       }
 
-      if (worker.Type == WorkerType.DATABASE)
+      if (worker.Type == WorkerType.Database)
       {
         worker.OnSaveSuccess += this._workerDataEventHandler;
 
@@ -476,7 +476,7 @@ namespace RalvoZo.Service
 
     private void _DetachWorkerEvents(BaseWorker worker)
     {
-      if (worker.Type == WorkerType.MODBUS)
+      if (worker.Type == WorkerType.PortWorker)
       {
         worker.OnReadRequest -= this._workerDataEventHandler;
 
@@ -487,7 +487,7 @@ namespace RalvoZo.Service
         worker.OnReadRetry -= this._workerDataEventHandler;
       }
 
-      if (worker.Type == WorkerType.DATABASE)
+      if (worker.Type == WorkerType.Database)
       {
         worker.OnSaveSuccess -= this._workerDataEventHandler;
 
@@ -536,7 +536,7 @@ namespace RalvoZo.Service
 
           var _worker = this._workers[0];
 
-          if (_worker != null && _worker.Type == WorkerType.DATABASE)
+          if (_worker != null && _worker.Type == WorkerType.Database)
           {
             ((DatabaseWorker)_worker).AddSaveDataTask(e.Task);
           }
@@ -557,7 +557,7 @@ namespace RalvoZo.Service
     {
       switch (e.EventType)
       {
-        case PortsEventType.PORT_ADDED:
+        case PortsEventType.Insert:
 
           if (this._StartWorker(e.Port))
           {
@@ -567,7 +567,7 @@ namespace RalvoZo.Service
           }
           break;
 
-        case PortsEventType.PORT_UPDATED:
+        case PortsEventType.Update:
 
           // An update restarts the worker only when one already existed for the port Id; an
           // unknown port is not started here.
@@ -578,7 +578,7 @@ namespace RalvoZo.Service
 
           break;
 
-        case PortsEventType.PORT_DELETED:
+        case PortsEventType.Delete:
 
           if (this._StopWorker(e.Port.Id))
           {
@@ -586,19 +586,19 @@ namespace RalvoZo.Service
           }
           break;
 
-        case PortsEventType.PORT_AVAILABLE:
+        case PortsEventType.Arrival:
 
           this.SetWorkerError(e.Port.Id, false);
 
           break;
 
-        case PortsEventType.PORT_UNAVAILABLE:
+        case PortsEventType.Removal:
 
           this.SetWorkerError(e.Port.Id, true);
 
           break;
 
-        case PortsEventType.PORT_STATUS_CHANGE:
+        case PortsEventType.Network:
 
           // A status change sets the error flag to the inverse of the port's availability.
           this.SetWorkerError(e.Port.Id, !e.Port.Available);
@@ -950,7 +950,7 @@ namespace RalvoZo.Service
             this._logger.Info(LOGTAG, string.Format("Received request to delete communication port [ID: {0}].", _port));
 
             // Deleting from storage only; the worker stops when the port service raises
-            // PORT_DELETED.
+            // Delete.
             if (this._ports.Delete(_port))
             {
               e.Response.code = 200;

@@ -220,9 +220,9 @@ namespace RalvoZo.Service
                     item = new ListViewItem();
                     item.Name = key;
                     item.Text = stats.Description;
-                    // The image indexes point into ActivityIcons. ConnectionError and Stopped use
+                    // The image indexes point into ActivityIcons. Error and Stopped use
                     // 2, Paused uses 1, and every other state uses 0.
-                    if (stats.State == WorkerState.ConnectionError || stats.State == WorkerState.Stopped)
+                    if (stats.State == WorkerState.Error || stats.State == WorkerState.Stopped)
                         item.ImageIndex = 2;
                     else if (stats.State == WorkerState.Paused)
                         item.ImageIndex = 1;
@@ -242,7 +242,7 @@ namespace RalvoZo.Service
                     if (item != null)
                     {
                         item.Text = stats.Description;
-                        if (stats.State == WorkerState.ConnectionError || stats.State == WorkerState.Stopped)
+                        if (stats.State == WorkerState.Error || stats.State == WorkerState.Stopped)
                             item.ImageIndex = 2;
                         else if (stats.State == WorkerState.Paused)
                             item.ImageIndex = 1;
@@ -262,9 +262,9 @@ namespace RalvoZo.Service
                 WorkersList.EndUpdate();
             }
 
-            // Runs on every update that reports ConnectionError, so repeated updates raise the
+            // Runs on every update that reports Error, so repeated updates raise the
             // balloon again. The timeout is 20000 ms.
-            if ( stats.State == WorkerState.ConnectionError )
+            if ( stats.State == WorkerState.Error )
             {
                 this.trayIcon.BalloonTipIcon = ToolTipIcon.Error;
                 this.trayIcon.BalloonTipTitle = "RALVOZO";

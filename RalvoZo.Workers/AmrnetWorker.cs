@@ -39,7 +39,7 @@ namespace RalvoZo.Workers
             _InitWork();
             // If base setup put the worker in the error state, the port is not opened here. The
             // loop waits on the error lock and reconnects when the first task arrives.
-            if (Stats.State != WorkerState.wsError)
+            if (Stats.State != WorkerState.Error)
             {
                 _reader.Connect(_portSettings);
             }
@@ -61,25 +61,25 @@ namespace RalvoZo.Workers
                         WorkerEventType evtType = WorkerEventType.wetNone;
 
                         // Wait on resume
-                        if (Stats.State == WorkerState.wsPaused)
+                        if (Stats.State == WorkerState.Paused)
                         {
                             lock (_resumeLock)
                             {
                                 // Blocks until something pulses the resume lock. The state is read
                                 // again under the lock that Resume holds, so a Resume that came
                                 // before this wait is not missed.
-                                if (Stats.State == WorkerState.wsPaused) Monitor.Wait(_resumeLock);
+                                if (Stats.State == WorkerState.Paused) Monitor.Wait(_resumeLock);
                             }
                         }
                         // Wait on reconnect, then reconnect
-                        if (Stats.State == WorkerState.wsError)
+                        if (Stats.State == WorkerState.Error)
                         {
                             lock (_errorLock)
                             {
                                 // After the error lock is pulsed, a stop may have been requested
                                 // in the meantime, so the flag is checked again before
                                 // reconnecting. An error cleared before this wait is not waited for.
-                                if (Stats.State == WorkerState.wsError) Monitor.Wait(_errorLock);
+                                if (Stats.State == WorkerState.Error) Monitor.Wait(_errorLock);
                                 if (!_stopWork)
                                 {
                                     _reader.Connect(_portSettings);
@@ -93,7 +93,7 @@ namespace RalvoZo.Workers
                             bytes = null;
                             evtType = WorkerEventType.wetNone;
 
-                            Stats.State = WorkerState.wsWorking;
+                            Stats.State = WorkerState.Running;
 
                             task.Date = DateTime.Now;
                             // Notify about started task timestamp
@@ -177,9 +177,9 @@ namespace RalvoZo.Workers
                             }
                             // Only a working state is moved back to idle. Error or pause states
                             // set elsewhere during the read are kept.
-                            if (Stats.State == WorkerState.wsWorking)
+                            if (Stats.State == WorkerState.Running)
                             {
-                                Stats.State = WorkerState.wsIdling;
+                                Stats.State = WorkerState.Standby;
                             }
 
                             // Notify about task state
@@ -243,8 +243,8 @@ namespace RalvoZo.Workers
 
             // Replies that arrive while the worker is paused or in error are dropped. Their tasks
             // stay in the retry queue.
-            if ((Stats.State == WorkerState.wsIdling ||
-                Stats.State == WorkerState.wsWorking))
+            if ((Stats.State == WorkerState.Standby ||
+                Stats.State == WorkerState.Running))
             {
                 lock (_retryQueue)
                 {

@@ -43,7 +43,7 @@ namespace RalvoZo.Workers
       // New=False means the database file is opened as it is; the tables are expected to exist
       // already.
       _dbConnString = string.Format("Data Source={0};Version=3;New=False", storage.FilePath(database));
-      _conn = new Database(Database.Type.SQLite, _dbConnString);
+      _conn = new Database(Database.Type.SQLITE, _dbConnString);
       _dlogTable = new Datalog(_conn);
       _hdevTable = new HardDevices(_conn);
       _histTable = new History(_conn);

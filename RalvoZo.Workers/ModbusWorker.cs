@@ -54,22 +54,22 @@ namespace RalvoZo.Workers
                         // A task taken while paused is held here, not dropped, until Resume pulses
                         // _resumeLock. The state is read again under the lock that Resume holds, so
                         // a Resume just before the wait is not missed.
-                        if (Stats.State == WorkerState.paused)
+                        if (Stats.State == WorkerState.Paused)
                         {
-                            lock (_resumeLock) { if (Stats.State == WorkerState.paused) Monitor.Wait(_resumeLock); }
+                            lock (_resumeLock) { if (Stats.State == WorkerState.Paused) Monitor.Wait(_resumeLock); }
                         }
                         // Same for the error state: the task waits until the error is cleared and
                         // _errorLock is pulsed.
-                        if (Stats.State == WorkerState.error)
+                        if (Stats.State == WorkerState.Error)
                         {
-                            lock (_errorLock) { if (Stats.State == WorkerState.error) Monitor.Wait(_errorLock); }
+                            lock (_errorLock) { if (Stats.State == WorkerState.Error) Monitor.Wait(_errorLock); }
                         }
                         // A stop may arrive while waiting above; the held task is then discarded
                         // without being read.
                         if (_stopWork) continue;
                         byte[] data = null;
                         WorkerEventType eventType = WorkerEventType.unknownEvent;
-                        Stats.State = WorkerState.processing;
+                        Stats.State = WorkerState.Running;
                         // Date is stamped at processing time, so a retried task carries the time
                         // of its latest attempt plus the delay below.
                         task.Date = DateTime.Now;
@@ -133,11 +133,11 @@ namespace RalvoZo.Workers
                                 eventType = WorkerEventType.readErrorEvent;
                             }
                         }
-                        // State goes back to dialing only if nothing set pause or error during the
+                        // State goes back to Standby only if nothing set pause or error during the
                         // read.
-                        if (Stats.State == WorkerState.processing)
+                        if (Stats.State == WorkerState.Running)
                         {
-                            Stats.State = WorkerState.dialing;
+                            Stats.State = WorkerState.Standby;
                         }
                         if (eventType != WorkerEventType.unknownEvent)
                         {
@@ -183,7 +183,7 @@ namespace RalvoZo.Workers
             logParams.Id = _hlogsTable.Insert(logParams.Date, device, _portId, address, (uint)type, input, period, (uint)HistoryLoggerStatus.started);
             if (logParams.Id > 0)
             {
-                HistoryLogger item = new HistoryLogger(logParams, _storage, Data.Database.Type.sqlite, false);
+                HistoryLogger item = new HistoryLogger(logParams, _storage, Data.Database.Type.SQLITE, false);
                 item.OnLogRequest += _HistoryLogEventHandler;
                 // Add throws if the id is already present, so each inserted id must be new.
                 _loggers.Add(item.Id, item);
@@ -201,7 +201,7 @@ namespace RalvoZo.Workers
         {
             if (!_loggers.ContainsKey(logParams.Id))
             {
-                HistoryLogger item = new HistoryLogger(logParams, _storage, Data.Database.Type.sqlite, true);
+                HistoryLogger item = new HistoryLogger(logParams, _storage, Data.Database.Type.SQLITE, true);
                 item.OnLogRequest += _HistoryLogEventHandler;
                 _loggers.Add(item.Id, item);
                 _hlogsTable.UpdateStatus(logParams.Id, HistoryLoggerStatus.started);
@@ -377,7 +377,7 @@ namespace RalvoZo.Workers
         {
             // Ticks arriving while the worker is paused, in error or stopped are dropped, not
             // queued for later.
-            if (Stats.State == WorkerState.dialing || Stats.State == WorkerState.processing)
+            if (Stats.State == WorkerState.Standby || Stats.State == WorkerState.Running)
             {
                 HistoryLogger item = (HistoryLogger)sender;
                 if (!object.Equals(item.Params, default(HistoryLoggerParams)) && item.Params.Id > 0)

@@ -101,7 +101,7 @@ namespace RalvoZo.Workers {
             // New=False opens an existing SQLite file and does not create an empty one.
             _dbConnString    = String.Format("Data Source={0};Version=3;New=False", _storage.FilePath(database));
 
-            _conn            = new Database(Database.Type.SQLite, _dbConnString);
+            _conn            = new Database(Database.Type.SQLITE, _dbConnString);
             _hdevTable       = new HardDevices(_conn);
 
             // The thread is only created here. The caller must start it.
@@ -150,7 +150,7 @@ namespace RalvoZo.Workers {
             lock (_retryQueue) { _retryQueue.Clear(); }
             _queue.Serialize(_queueFilePath);
 
-            Stats.State = WorkerState.Stoped;
+            Stats.State = WorkerState.Stopped;
             OnProcEvent(new WorkerEventArgs(WorkerEventType.Stop, Id, DateTime.UtcNow));
         }
 

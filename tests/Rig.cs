@@ -45,13 +45,13 @@ namespace RalvoZo.Tests
 
         private Database Open()
         {
-            return new Database(Database.Type.SQLite, "Data Source=" + Path.Combine(DataPath, "test.db") + ";Version=3");
+            return new Database(Database.Type.SQLITE, "Data Source=" + Path.Combine(DataPath, "test.db") + ";Version=3");
         }
 
         /// <summary>Rows in the History table of a history logger's file.</summary>
         public static long CountHistory(string file)
         {
-            var db = new Database(Database.Type.SQLite, "Data Source=" + file + ";Version=3");
+            var db = new Database(Database.Type.SQLITE, "Data Source=" + file + ";Version=3");
             db.Open();
             var command = db.getCommand();
             command.CommandText = "SELECT COUNT(*) FROM History";
