@@ -1,22 +1,22 @@
 namespace RalvoZo.Data {
     /// <summary>
-    /// Worker and task events; the names of one row are aliases of one value.
+    /// Worker and task events; each is dispatched by BaseWorker to the event of the same name.
     /// </summary>
     public enum WorkerEventType {
-        unknownEvent, wetNone = unknownEvent,
-        Init, Started = Init, WORKER_START = Init,
-        Stop, Stopped = Stop,
+        None,
+        Init,
+        Stop,
         Pause,
         Resume,
-        Exception,
+        Error,
         StateChange,
-        Unregister, WORKER_STOP = Unregister,
-        Queued, processing = Queued, wetQueryTimestamp = Queued,
-        ReadStart, dataEvent = ReadStart, wetReadData = ReadStart, WORKER_TASK_SAVE_SUCCESS = ReadStart,
-        ReadEnd, readErrorEvent = ReadEnd, wetError = ReadEnd,
-        ReadError, retryQueue = ReadError, wetQueryRetry = ReadError, wetQueryTimeout = ReadError, WORKER_TASK_READ_ERROR = ReadError,
-        Saved, TaskReceived = Saved,
-        SaveStart, DataSent = SaveStart,
-        SaveEnd, DataNotSent = SaveEnd
+        Unregister,
+        ReadRequest,
+        ReadResponse,
+        ReadError,
+        ReadRetry,
+        SaveRequest,
+        SaveSuccess,
+        SaveError
     }
 }

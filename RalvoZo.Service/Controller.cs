@@ -521,13 +521,13 @@ namespace RalvoZo.Service
 
     private void Worker_DataEventHandler(object sender, WorkerDataEventArgs e)
     {
-      if (e.Type == WorkerEventType.WORKER_TASK_READ_ERROR)
+      if (e.Type == WorkerEventType.ReadRetry)
       {
         // A read error is only logged here; the retry task itself is queued by the worker.
         this._logger.Info(LOGTAG, string.Format("Add retry task for device [ADDR: {0}], on port [ID: {1}]", e.Task.DeviceAddress, e.Task.CommPortId));
       }
 
-      if (e.Type == WorkerEventType.WORKER_TASK_SAVE_SUCCESS)
+      if (e.Type == WorkerEventType.ReadResponse)
       {
         // Logger tasks are not forwarded to the local database.
         if (!e.Task.IsLogger)
@@ -563,7 +563,7 @@ namespace RalvoZo.Service
           {
             // The worker start event is raised only when a new worker actually started, so
             // listeners never see a start for an existing port.
-            this.Worker_EventHandler(this, new WorkerEventArgs(WorkerEventType.WORKER_START, e.Port.Id, DateTime.UtcNow));
+            this.Worker_EventHandler(this, new WorkerEventArgs(WorkerEventType.Init, e.Port.Id, DateTime.UtcNow));
           }
           break;
 
@@ -582,7 +582,7 @@ namespace RalvoZo.Service
 
           if (this._StopWorker(e.Port.Id))
           {
-            this.Worker_EventHandler(this, new WorkerEventArgs(WorkerEventType.WORKER_STOP, e.Port.Id, DateTime.UtcNow));
+            this.Worker_EventHandler(this, new WorkerEventArgs(WorkerEventType.Unregister, e.Port.Id, DateTime.UtcNow));
           }
           break;
 

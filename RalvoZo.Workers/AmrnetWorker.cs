@@ -58,7 +58,7 @@ namespace RalvoZo.Workers
                     if (_queue.Receive(ref task))
                     {
                         byte[] bytes = null;
-                        WorkerEventType evtType = WorkerEventType.wetNone;
+                        WorkerEventType evtType = WorkerEventType.None;
 
                         // Wait on resume
                         if (Stats.State == WorkerState.Paused)
@@ -91,14 +91,14 @@ namespace RalvoZo.Workers
                             // Reset in case an earlier branch set these values, so a skipped read
                             // reports no stale data.
                             bytes = null;
-                            evtType = WorkerEventType.wetNone;
+                            evtType = WorkerEventType.None;
 
                             Stats.State = WorkerState.Running;
 
                             task.Date = DateTime.Now;
                             // Notify about started task timestamp
                             OnDataEvent(new WorkerDataEventArgs(
-                                WorkerEventType.wetQueryTimestamp,
+                                WorkerEventType.ReadRequest,
                                 DateTime.UtcNow,
                                 _portId,
                                 task.DeviceId,
@@ -140,22 +140,21 @@ namespace RalvoZo.Workers
                                     // The task is reported as a retry even if a reply arrives. A
                                     // reply is reported separately as read data from the reader's
                                     // thread.
-                                    evtType = WorkerEventType.wetQueryRetry;
+                                    evtType = WorkerEventType.ReadRetry;
                                 }
                                 else
                                 {
                                     // Retry count already zero, an error
                                     // occured
                                     Stats.ErrorCount++;
-                                    evtType = WorkerEventType.wetError;
+                                    evtType = WorkerEventType.ReadError;
                                 }
                                 #endregion
                                 #endregion
                             }
                             catch (Exception)
                             {
-                                // Same bookkeeping as the normal path, but reported as a timeout
-                                // because the send threw.
+                                // Same bookkeeping as the normal path, for a send that threw.
                                 if (task.RetryCount > 0)
                                 {
                                     lock (_retryQueue)
@@ -167,12 +166,12 @@ namespace RalvoZo.Workers
                                         task.Date = task.Date.AddSeconds(45.0);
                                         _retryQueue.Add(task);
                                     }
-                                    evtType = WorkerEventType.wetQueryTimeout;
+                                    evtType = WorkerEventType.ReadRetry;
                                 }
                                 else
                                 {
                                     Stats.ErrorCount++;
-                                    evtType = WorkerEventType.wetError;
+                                    evtType = WorkerEventType.ReadError;
                                 }
                             }
                             // Only a working state is moved back to idle. Error or pause states
@@ -183,7 +182,7 @@ namespace RalvoZo.Workers
                             }
 
                             // Notify about task state
-                            if (evtType != WorkerEventType.wetNone)
+                            if (evtType != WorkerEventType.None)
                             {
                                 OnDataEvent(new WorkerDataEventArgs(
                                     evtType,
@@ -265,7 +264,7 @@ namespace RalvoZo.Workers
 
                         // Notify about finished task
                         OnDataEvent(new WorkerDataEventArgs(
-                            WorkerEventType.wetReadData,
+                            WorkerEventType.ReadResponse,
                             DateTime.UtcNow,
                             _portId,
                             task.DeviceId,

@@ -67,25 +67,25 @@ namespace RalvoZo.Workers  {
             WorkerDataEventHandler hlp = null;
 
             switch (e.Type) {
-                case WorkerEventType.Queued:
+                case WorkerEventType.ReadRequest:
                     hlp = OnReadRequest;
                     break;
-                case WorkerEventType.ReadStart:
+                case WorkerEventType.ReadResponse:
                     hlp = OnReadResponse;
                     break;
-                case WorkerEventType.ReadEnd:
+                case WorkerEventType.ReadError:
                     hlp = OnReadError;
                     break;
-                case WorkerEventType.ReadError:
+                case WorkerEventType.ReadRetry:
                     hlp = OnReadRetry;
                     break;
-                case WorkerEventType.Saved:
+                case WorkerEventType.SaveRequest:
                     hlp = OnSaveRequest;
                     break;
-                case WorkerEventType.SaveStart:
+                case WorkerEventType.SaveSuccess:
                     hlp = OnSaveSuccess;
                     break;
-                case WorkerEventType.SaveEnd:
+                case WorkerEventType.SaveError:
                     hlp = OnSaveError;
                     break;
             }
@@ -113,7 +113,7 @@ namespace RalvoZo.Workers  {
                 case WorkerEventType.Resume:
                     hlp = OnResume + OnStateChange;
                     break;
-                case WorkerEventType.Exception:
+                case WorkerEventType.Error:
                     hlp = OnError + OnStateChange;
                     break;
                 case WorkerEventType.StateChange:
@@ -182,7 +182,7 @@ namespace RalvoZo.Workers  {
 
                     if (_hasError) {
                         Stats.State = WorkerState.Error;
-                        OnProcEvent(new WorkerEventArgs(WorkerEventType.Exception, Id, DateTime.Now));
+                        OnProcEvent(new WorkerEventArgs(WorkerEventType.Error, Id, DateTime.Now));
                     } else {
                         Stats.State = WorkerState.Running;
                         Monitor.Pulse(_errorLock);

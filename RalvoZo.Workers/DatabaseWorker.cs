@@ -100,7 +100,7 @@ namespace RalvoZo.Workers
 
       _conn.Open();
       Stats.State = WorkerState.Running;
-      OnProcEvent(new WorkerEventArgs(WorkerEventType.Started, Id, System.DateTime.UtcNow));
+      OnProcEvent(new WorkerEventArgs(WorkerEventType.Init, Id, System.DateTime.UtcNow));
 
       while (!_stopWork)
       {
@@ -116,7 +116,7 @@ namespace RalvoZo.Workers
           {
             // Notifica que o trabalho foi recebido
             OnDataEvent(new WorkerDataEventArgs(
-              WorkerEventType.TaskReceived,
+              WorkerEventType.SaveRequest,
               System.DateTime.UtcNow,
               dataTask.CommPortId,
               dataTask.DeviceId,
@@ -279,7 +279,7 @@ namespace RalvoZo.Workers
 
                 // Notifica que os dados foram registrados
                 OnDataEvent(new WorkerDataEventArgs(
-                 WorkerEventType.DataSent,
+                 WorkerEventType.SaveSuccess,
                  System.DateTime.UtcNow,
                  dataTask.CommPortId,
                  dataTask.DeviceId,
@@ -295,7 +295,7 @@ namespace RalvoZo.Workers
 
                 // Notifica o erro na gravção dos dados
                 OnDataEvent(new WorkerDataEventArgs(
-                  WorkerEventType.DataNotSent,
+                  WorkerEventType.SaveError,
                   System.DateTime.UtcNow,
                   dataTask.CommPortId,
                   dataTask.DeviceId,
@@ -311,7 +311,7 @@ namespace RalvoZo.Workers
               Stats.ErrorCount++;
               // Notifica o erro na gravção dos dados
               OnDataEvent(new WorkerDataEventArgs(
-                WorkerEventType.DataNotSent,
+                WorkerEventType.SaveError,
                 System.DateTime.UtcNow,
                 dataTask.CommPortId,
                 dataTask.DeviceId,
@@ -335,7 +335,7 @@ namespace RalvoZo.Workers
       _queue.Serialize(_queueFilePath);
 
       Stats.State = WorkerState.Stopped;
-      OnProcEvent(new WorkerEventArgs(WorkerEventType.Stopped, Id, System.DateTime.UtcNow));
+      OnProcEvent(new WorkerEventArgs(WorkerEventType.Stop, Id, System.DateTime.UtcNow));
     }
 
     public override void stopWork()

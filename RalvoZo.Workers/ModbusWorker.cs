@@ -68,12 +68,12 @@ namespace RalvoZo.Workers
                         // without being read.
                         if (_stopWork) continue;
                         byte[] data = null;
-                        WorkerEventType eventType = WorkerEventType.unknownEvent;
+                        WorkerEventType eventType = WorkerEventType.None;
                         Stats.State = WorkerState.Running;
                         // Date is stamped at processing time, so a retried task carries the time
                         // of its latest attempt plus the delay below.
                         task.Date = DateTime.Now;
-                        OnDataEvent(new WorkerDataEventArgs(WorkerEventType.processing, DateTime.UtcNow, _portId, task.DeviceId,
+                        OnDataEvent(new WorkerDataEventArgs(WorkerEventType.ReadRequest, DateTime.UtcNow, _portId, task.DeviceId,
                             task.Date, task.DeviceType, task.DeviceAddress, task.LoggerId != 0, null));
                         try
                         {
@@ -91,7 +91,7 @@ namespace RalvoZo.Workers
                                     }
                                 }
                                 else Stats.DataCount++;
-                                eventType = WorkerEventType.dataEvent;
+                                eventType = WorkerEventType.ReadResponse;
                             }
                             else if (task.RetryCount > 0)
                             {
@@ -105,12 +105,12 @@ namespace RalvoZo.Workers
                                     task.Date = task.Date.AddSeconds(45);
                                     _retryQueue.Add(task);
                                 }
-                                eventType = WorkerEventType.retryQueue;
+                                eventType = WorkerEventType.ReadRetry;
                             }
                             else
                             {
                                 Stats.ErrorCount++;
-                                eventType = WorkerEventType.readErrorEvent;
+                                eventType = WorkerEventType.ReadError;
                             }
                         }
                         catch(Exception)
@@ -125,12 +125,12 @@ namespace RalvoZo.Workers
                                     task.Date = task.Date.AddSeconds(45);
                                     _retryQueue.Add(task);
                                 }
-                                eventType = WorkerEventType.retryQueue;
+                                eventType = WorkerEventType.ReadRetry;
                             }
                             else
                             {
                                 Stats.ErrorCount++;
-                                eventType = WorkerEventType.readErrorEvent;
+                                eventType = WorkerEventType.ReadError;
                             }
                         }
                         // State goes back to Standby only if nothing set pause or error during the
@@ -139,7 +139,7 @@ namespace RalvoZo.Workers
                         {
                             Stats.State = WorkerState.Standby;
                         }
-                        if (eventType != WorkerEventType.unknownEvent)
+                        if (eventType != WorkerEventType.None)
                         {
                             OnDataEvent(new WorkerDataEventArgs(eventType, DateTime.UtcNow, _portId, task.DeviceId,
                             task.Date, task.DeviceType, task.DeviceAddress, task.LoggerId != 0, data));

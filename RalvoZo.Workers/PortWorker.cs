@@ -75,7 +75,7 @@ namespace RalvoZo.Workers {
             _stopWork        = false;
             _portSettings    = p;
             // A port that is not available starts in the error state. _InitWork then reports
-            // Exception instead of Init.
+            // Error instead of Init.
             _hasError        = !p.Available;
 
             // Description is copied here while it is still unset. Setting Description later does
@@ -131,7 +131,7 @@ namespace RalvoZo.Workers {
                 Stats.State = WorkerState.Running;
                 OnProcEvent(new WorkerEventArgs(WorkerEventType.Init, Id, DateTime.UtcNow));
             } else {
-                OnProcEvent(new WorkerEventArgs(WorkerEventType.Exception, Id, DateTime.UtcNow));
+                OnProcEvent(new WorkerEventArgs(WorkerEventType.Error, Id, DateTime.UtcNow));
             }
         }
 

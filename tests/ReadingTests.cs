@@ -81,11 +81,11 @@ namespace RalvoZo.Tests
                 rig.AddMeter(1, 1, DeviceType.triphasicAnret, "1");
                 WorkerEventType? seen = null;
                 rig.Start();
-                rig.Controller.OnWorkerDataEvent += (s, e) => { if (e.Type != WorkerEventType.Queued) seen = e.Type; };
+                rig.Controller.OnWorkerDataEvent += (s, e) => { if (e.Type != WorkerEventType.ReadRequest) seen = e.Type; };
 
                 Rig.WaitFor(() => seen.HasValue, 20);
 
-                Assert.Equal(WorkerEventType.WORKER_TASK_READ_ERROR, seen);
+                Assert.Equal(WorkerEventType.ReadRetry, seen);
                 Assert.Equal(0u, rig.Controller.Statistics[1].ErrorCount);
                 Assert.Empty(rig.Query("SELECT * FROM Datalog"));
             }
