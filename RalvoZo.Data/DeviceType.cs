@@ -6,7 +6,7 @@ namespace RalvoZo.Data {
     public enum DeviceType {
         Unknown = 0,
         Triphasic = 1, triphasicAnret = 1,
-        Pr0xies = 2, triphasicAnretNoCT = 2,
+        triphasicAnretNoCT = 2,
         MonophasicSchlumberger = 3, triphasicContaxRN = 3,
         VegasEmpresarial = 4, triphasicContaxRD = 4,
         VegasMedia = 5, triphasicContaxRDThousands = 5,

@@ -136,7 +136,7 @@ namespace RalvoZo.Workers
               switch (dataTask.DeviceType)
               {
                 case DeviceType.Triphasic:
-                case DeviceType.Pr0xies:
+                case DeviceType.triphasicAnretNoCT:
                 case DeviceType.MonophasicSchlumberger:
                 case DeviceType.VegasEmpresarial:
                 case DeviceType.VegasMedia:
@@ -221,7 +221,7 @@ namespace RalvoZo.Workers
                     switch (dataTask.DeviceType)
                     {
                       case DeviceType.Triphasic:
-                      case DeviceType.Pr0xies:
+                      case DeviceType.triphasicAnretNoCT:
                       case DeviceType.MonophasicSchlumberger:
                       case DeviceType.VegasEmpresarial:
                       case DeviceType.VegasMedia:
@@ -502,7 +502,7 @@ namespace RalvoZo.Workers
           switch (_params.DeviceType)
           {
             case DeviceType.Triphasic:
-            case DeviceType.Pr0xies:
+            case DeviceType.triphasicAnretNoCT:
             case DeviceType.MonophasicSchlumberger:
             case DeviceType.VegasEmpresarial:
             case DeviceType.VegasMedia:
@@ -564,7 +564,7 @@ namespace RalvoZo.Workers
         switch (_params.DeviceType)
         {
           case DeviceType.Triphasic:
-          case DeviceType.Pr0xies:
+          case DeviceType.triphasicAnretNoCT:
           case DeviceType.MonophasicSchlumberger:
           case DeviceType.VegasEmpresarial:
           case DeviceType.VegasMedia:
@@ -606,7 +606,7 @@ namespace RalvoZo.Workers
           switch(_params.DeviceType)
           {
             case DeviceType.Triphasic:
-            case DeviceType.Pr0xies:
+            case DeviceType.triphasicAnretNoCT:
             case DeviceType.MonophasicSchlumberger:
             case DeviceType.VegasEmpresarial:
             case DeviceType.VegasMedia:
