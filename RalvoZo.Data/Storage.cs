@@ -78,7 +78,7 @@ namespace RalvoZo.Data {
                 appPath     = BasePath,
                 database    = string.Empty,
                 tariff      = string.Empty,
-                vatRatio    = (double)0.0,
+                vatRatio    = 0.0,
                 locale      = "es",
                 cguid       = string.Empty,
                 company     = string.Empty,

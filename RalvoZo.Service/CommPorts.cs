@@ -415,8 +415,7 @@ namespace RalvoZo.Service
                         db.Close();
                     }
 
-                    var dt = new System.Data.DataTable();
-                    dt = ds.Tables[0];
+                    var dt = ds.Tables[0];
                     dt.TableName = "Port";
 
                     // get available ports

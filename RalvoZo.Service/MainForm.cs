@@ -122,7 +122,7 @@ namespace RalvoZo.Service
             Rectangle r = Screen.PrimaryScreen.WorkingArea;
             // Places the window at the bottom right with a 12 px margin. For a 1920x1040 working
             // area and a 640x420 window, the location is (1268, 608).
-            this.Location = new Point(Screen.PrimaryScreen.WorkingArea.Width - (this.Width + 12), Screen.PrimaryScreen.WorkingArea.Height - (this.Height + 12));
+            this.Location = new Point(r.Width - (this.Width + 12), r.Height - (this.Height + 12));
         }
 
         private void trayIcon_MouseClick(object sender, MouseEventArgs e)

@@ -105,7 +105,7 @@ namespace RalvoZo.Workers
                                 task.Date,
                                 task.DeviceType,
                                 task.DeviceAddress,
-                                task.LoggerId != 0uL,
+                                task.LoggerId != 0,
                                 bytes));
 
                             try
@@ -192,7 +192,7 @@ namespace RalvoZo.Workers
                                     task.Date,
                                     task.DeviceType,
                                     task.DeviceAddress,
-                                    task.LoggerId != 0uL,
+                                    task.LoggerId != 0,
                                     bytes));
                             }
                         }
@@ -271,7 +271,7 @@ namespace RalvoZo.Workers
                             task.Date,
                             task.DeviceType,
                             task.DeviceAddress,
-                            task.LoggerId != 0uL,
+                            task.LoggerId != 0,
                             e.Data));
                     }
                 }

@@ -252,7 +252,7 @@ namespace RalvoZo.Workers
                           // 1000 and PulseKW 500, the result is 100 + (1500 - 1000) / 500 = 101.
                           // When PulseKW is zero the child keeps its offset energy. The difference
                           // is signed, so a count below OffsetCount lowers the energy.
-                          energyi += ((double)pulses - (double)offsetPulse) / (double)pulseKW;
+                          energyi += ((double)pulses - offsetPulse) / pulseKW;
                         }
                         break;
 
