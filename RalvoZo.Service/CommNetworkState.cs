@@ -9,8 +9,8 @@ namespace RalvoZo.Service {
     /// We need to create own object in order to store port info when process async callbacks
     /// </summary>
     class CommNetworkState {
-        /// <summary>  Port is a number used for communication on multi-port devices </summary>
-        public UInt32 Port;
+        /// <summary>  Id of the probed port </summary>
+        public UInt32 PortId;
         /// <summary>  TcpClient client  </summary>
         public TcpClient Client;
     }

@@ -309,7 +309,7 @@ namespace RalvoZo.Service
             // try connect
             var client = new TcpClient();
             var ns = new CommNetworkState();
-            ns.Port = port.Id;
+            ns.PortId = port.Id;
             ns.Client = client;
 
             try
@@ -364,9 +364,9 @@ namespace RalvoZo.Service
             // a handler that waits on another thread touching this collection will block.
             lock (_ports)
             {
-                if (_ports.ContainsKey(ns.Port))
+                if (_ports.ContainsKey(ns.PortId))
                 {
-                    var port = _ports[ns.Port];
+                    var port = _ports[ns.PortId];
                     // Only a change in reachability raises an event, so periodic ticks with a
                     // steady state stay silent.
                     if (online != port.Available)

@@ -34,7 +34,7 @@ namespace RalvoZo.Data.Tables {
         }
         
         public uint Insert(DateTime date, uint device, string name, string address, uint type, uint logicType, uint input, 
-                           uint pulseCount, uint offsetCount, uint ratio, double offsetEnergy, double energy, double cost) {
+                           uint pulseCount, uint offsetCount, uint pulseKW, double offsetEnergy, double energy, double cost) {
             
             uint lastId = 0;
             // Device id 0 and empty addresses are rejected, and 0 is returned.
@@ -50,8 +50,7 @@ namespace RalvoZo.Data.Tables {
                 _insert.Parameters[6].Value = input;
                 _insert.Parameters[7].Value = pulseCount;
                 _insert.Parameters[8].Value = offsetCount;
-                // The ratio argument fills the PulseKW column.
-                _insert.Parameters[9].Value = ratio;
+                _insert.Parameters[9].Value = pulseKW;
                 _insert.Parameters[10].Value = offsetEnergy;
                 _insert.Parameters[11].Value = energy;
                 _insert.Parameters[12].Value = cost;
