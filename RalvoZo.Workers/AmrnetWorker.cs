@@ -54,7 +54,7 @@ namespace RalvoZo.Workers
                 task = new ReadPortTask();
                 try
                 {
-                    // wait for the items in gQueue
+                    // wait for the items in the queue
                     if (_queue.Receive(ref task))
                     {
                         byte[] bytes = null;
