@@ -1,6 +1,7 @@
 namespace RalvoZo.Data {
     /// <summary>
-    /// Worker and task events; each is dispatched by BaseWorker to the event of the same name.
+    /// Worker and task events; BaseWorker raises each on the event of the same name (Init on
+    /// OnStart); None and Unregister reach no worker event.
     /// </summary>
     public enum WorkerEventType {
         None,
